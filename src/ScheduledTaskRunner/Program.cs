@@ -32,7 +32,7 @@ namespace ScheduledTaskRunner {
                 do {
                     Console.Write("Terminate batch process?: Y/n ");
                     key = Console.ReadKey().KeyChar;
-                } while(key == 'N' || key == 'n');
+                } while(key != 'Y' && key != 'y' && key != 'N' && key != 'n');
 
                 if(key == 'Y' || key == 'y') {
                     Console.WriteLine("Batch process stopped.\n");
