@@ -4,6 +4,8 @@ using System.Diagnostics;
 
 namespace ScheduledTaskRunner {
     class Program {
+        private static Timer timer;
+
         static void Main(string[] args) {
             if(!Program.ExistsOnPath("PHP.EXE")) {
                 Console.WriteLine("Please make sure PHP is registered in your PATH variable.");
@@ -16,7 +18,7 @@ namespace ScheduledTaskRunner {
 
             while(!isStarted) {
                 if(DateTime.Now.ToString("ss").Equals("00")) {
-                    Timer timer = new Timer(new TimerCallback(TimerCallback), null, 0, 60000);
+                    timer = new Timer(new TimerCallback(TimerCallback), null, 0, 60000);
                     isStarted = true;
                     Console.WriteLine("Process started at {0}.", DateTime.Now.ToString("HH:mm:ss"));   
                 }

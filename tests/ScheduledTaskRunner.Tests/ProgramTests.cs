@@ -1,13 +1,14 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using Xunit;
 
 namespace ScheduledTaskRunner.Tests {
-    // The built program, started as a user does in a terminal, in a new folder that holds an artisan.
+    // The Release build, started as a user does in a terminal, with frequent GCs, in a new folder that holds an artisan.
     class Terminal : IDisposable {
         public static readonly string Stubs = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs"));
         public static readonly string Artisan = File.ReadAllText(Path.Combine(Stubs, "artisan"));
@@ -22,6 +23,7 @@ namespace ScheduledTaskRunner.Tests {
             psi.RedirectStandardInput = true;
             psi.RedirectStandardOutput = true;
             psi.Environment["PATH"] = pathFolder + ":" + psi.Environment["PATH"];
+            psi.Environment["DOTNET_GCgen0size"] = "0x10000";
             Process = Process.Start(psi);
             new Thread(() => {
                 int c;
@@ -73,6 +75,8 @@ namespace ScheduledTaskRunner.Tests {
         public void RunsArtisanScheduleAtTheFullMinute() {
             using(var t = new Terminal(Terminal.Stubs, Terminal.Artisan)) {
                 t.WaitFor(@"Process started at \d\d:\d\d:00\.\s+\[\d\d:\d\d:00\]\[INFO\]: Running scheduled batch processes\.\s+\[[\d:]+\]\[EXIT\]: Exit Code: 0");
+                t.Type(string.Concat(Enumerable.Repeat("x\n", 10000)));
+                t.WaitFor(@"(:00\]\[INFO\][\s\S]*){2}");
                 Assert.Contains("schedule:run", File.ReadAllText(Path.Combine(t.Folder, "schedule.log")));
             }
         }
