@@ -55,7 +55,6 @@ namespace ScheduledTaskRunner {
                 p = new Process();
                 ProcessStartInfo psi = new ProcessStartInfo();
                 psi.WindowStyle = ProcessWindowStyle.Hidden;
-                p.StartInfo = psi;
 
                 psi.FileName = "cmd.exe";
                 psi.Arguments = argument;
