@@ -24,9 +24,8 @@ namespace ScheduledTaskRunner {
                 }
             }
 
-            String command = string.Empty;
             while(true) {
-                while((command = Console.ReadLine()) != "exit") {
+                while(Console.ReadLine() != "exit") {
                     continue;
                 }
 
