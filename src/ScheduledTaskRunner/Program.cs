@@ -50,13 +50,12 @@ namespace ScheduledTaskRunner {
                 Console.WriteLine("[{0}][INFO]: Running scheduled batch processes.", DateTime.Now.ToString("HH:mm:ss"));
 
                 // Start the child process.
-                string argument = "/C php.exe artisan schedule:run 1>> NUL 2>&1";
                 p = new Process();
                 ProcessStartInfo psi = new ProcessStartInfo();
                 psi.WindowStyle = ProcessWindowStyle.Hidden;
 
                 psi.FileName = "cmd.exe";
-                psi.Arguments = argument;
+                psi.Arguments = "/C php.exe artisan schedule:run 1>> NUL 2>&1";
                 p.StartInfo = psi;
                 p.ErrorDataReceived += Process_ErrorDataReceived;
 
